@@ -1,0 +1,3 @@
+namespace Mdm.Dock;
+
+public partial class App : System.Windows.Application;
