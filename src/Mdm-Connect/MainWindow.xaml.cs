@@ -44,7 +44,8 @@ public partial class MainWindow : Window
             var expectedHash = Convert.FromHexString(_updateSha256);
             await using (var hashInput = File.OpenRead(zip))
             {
-                if (!CryptographicOperations.FixedTimeEquals(expectedHash, await SHA256.HashDataAsync(hashInput)))
+                var actualHash = await SHA256.HashDataAsync(hashInput);
+                if (!CryptographicOperations.FixedTimeEquals(expectedHash, actualHash))
                     throw new InvalidDataException("SHA-256 gói tải về không khớp manifest. Không cài gói này.");
             }
             progress.SetProgress(1, "Đang kiểm tra gói cập nhật…");
@@ -75,7 +76,7 @@ public partial class MainWindow : Window
             {
                 version,
                 status = "pending",
-                changedAt = DateTimeOffset.UtcNow.ToString("O")
+                updated_at = DateTimeOffset.UtcNow.ToString("O")
             }));
             var psi = new ProcessStartInfo("powershell.exe")
             {

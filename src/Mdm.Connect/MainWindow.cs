@@ -210,6 +210,8 @@ public partial class MainWindow : Window
                 && (!string.IsNullOrWhiteSpace(_settings.Code) || ConnectOverlay.Visibility == Visibility.Visible)
                 && SettingsOverlay.Visibility != Visibility.Visible)
                 await ReadDeviceAsync();
+            else if (HasDevice && !_running && !_deviceReading && !_startingOperation && !_tenantLoading && !_statusLoading)
+                await RefreshDeviceStatusAsync();
         };
     }
 

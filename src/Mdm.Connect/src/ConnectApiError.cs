@@ -6,6 +6,9 @@ namespace Mdm.Dock;
 internal sealed class ConnectApiException : HttpRequestException
 {
     internal string Code { get; }
+
+    internal ConnectApiException(string code, string message, System.Net.HttpStatusCode? statusCode)
+        : base(message, null, statusCode) => Code = code;
 }
 
 internal static class ConnectApiResponse

@@ -18,8 +18,6 @@ namespace Mdm.Dock;
 
 public partial class MainWindow : Window
 {
-    private static readonly Brush AdeGreen = new SolidColorBrush(Color.FromRgb(0x19, 0x7F, 0x41));
-    private static readonly Brush AdeRed = new SolidColorBrush(Color.FromRgb(0xBC, 0x26, 0x36));
     private static readonly Dictionary<string, string> AppleModels = JsonSerializer.Deserialize<Dictionary<string, string>>(
         typeof(MainWindow).Assembly.GetManifestResourceStream("Mdm.Dock.apple-models.json")!)!;
 

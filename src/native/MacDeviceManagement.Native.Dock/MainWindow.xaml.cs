@@ -164,7 +164,7 @@ public partial class MainWindow
         catch (Exception exception)
         {
             if (sender is Button button) button.IsEnabled = true;
-            AppDialog.Show(this, Describe(exception), "Gán hồ sơ thất bại", icon: MessageBoxImage.Error);
+            AppDialog.Show(this, Describe(exception), "Gán hồ sơ thất bại", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -377,7 +377,7 @@ public partial class MainWindow
         }
         catch (Exception exception)
         {
-            AppDialog.Show(this, Describe(exception), "Không mở được hồ sơ", icon: MessageBoxImage.Error);
+            AppDialog.Show(this, Describe(exception), "Không mở được hồ sơ", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
