@@ -257,8 +257,9 @@ public partial class MainWindow : Window
             var psi = BuildPsi(new[] { "--capture-screen", path, "--udid", udid });
             using var process = Process.Start(psi);
             if (process is null) return;
-            await process.WaitForExitAsync();
+            await Task.WhenAll(process.StandardOutput.ReadToEndAsync(), process.StandardError.ReadToEndAsync(), process.WaitForExitAsync());
             DeviceArtworkView.ScreenImagePath = process.ExitCode == 0 && File.Exists(path) ? path : "";
+            DeviceArtworkView.InvalidateVisual();
         }
         catch { /* Keep generic artwork when capture fails. */ }
     }
@@ -290,7 +291,7 @@ public partial class MainWindow : Window
             {
                 DeviceText.Text = "Không đọc được thiết bị";
                 DeviceSubText.Text = (stderr + stdout).Trim().Split('\n').LastOrDefault() ?? "Kiểm tra cáp/Trust.";
-                ModelText.Text = IosText.Text = SerialText.Text = "—";
+                ModelText.Text = IosText.Text = SerialText.Text = ImeiText.Text = "—";
                 _deviceUdid = ""; ConnectionText.Text = "Chưa kết nối"; SupervisionText.Text = "—";
                 ResetDeviceStatus(); StatusText.Text = "Chưa kết nối thiết bị";
                 return;
@@ -333,7 +334,7 @@ public partial class MainWindow : Window
         {
             DeviceText.Text = "Không đọc được thiết bị";
             DeviceSubText.Text = ex.Message;
-            ModelText.Text = IosText.Text = SerialText.Text = "—"; _deviceUdid = "";
+            ModelText.Text = IosText.Text = SerialText.Text = ImeiText.Text = "—"; _deviceUdid = "";
             ConnectionText.Text = "Chưa kết nối"; SupervisionText.Text = "Chưa xác minh";
             StatusText.Text = "Lỗi đọc thiết bị";
             ResetDeviceStatus();

@@ -165,17 +165,19 @@ public sealed class DeviceArtwork : FrameworkElement
     {
         var path = ScreenImagePath;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
-        if (_screenImage is not null && _screenImageLoadedFrom == path) return _screenImage;
+        var stamp = path + "|" + File.GetLastWriteTimeUtc(path).Ticks;
+        if (_screenImage is not null && _screenImageLoadedFrom == stamp) return _screenImage;
         try
         {
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
             bitmap.UriSource = new Uri(path, UriKind.Absolute);
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             bitmap.EndInit();
             bitmap.Freeze();
             _screenImage = bitmap;
-            _screenImageLoadedFrom = path;
+            _screenImageLoadedFrom = stamp;
             return bitmap;
         }
         catch

@@ -488,7 +488,7 @@ public partial class MainWindow : Window
         {
             using var response = await _http.PostAsJsonAsync(
                 _settings.Server.TrimEnd('/') + "/api/v1/dock/device/assign-contract",
-                new { code = _settings.Code, serialSuffix = serial, lineId = _assignLineId });
+                new { code = _settings.Code, serial, lineId = _assignLineId });
             await ReadApiDataAsync(response);
             ChooseDeviceOverlay.Visibility = Visibility.Collapsed;
             _assignLineId = "";
