@@ -12,8 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using BrowserProcess = System.Diagnostics.Process;
-using WpfColor = System.Windows.Media.Color;
 
 namespace Mdm.Dock;
 
@@ -71,7 +69,7 @@ public partial class MainWindow
         if (sender is not Button { Tag: string path }) return;
         try
         {
-            BrowserProcess.Start(new ProcessStartInfo(new Uri(_managementPortal, path).AbsoluteUri) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(new Uri(_managementPortal, path).AbsoluteUri) { UseShellExecute = true });
         }
         catch (Exception exception)
         {
@@ -114,8 +112,8 @@ public partial class MainWindow
     private static ContractRow ToContractRow(JsonElement item) => new()
     {
         LineId = Text(item, "line_id"),
-        ContractNo = DashIfBlankText(Text(item, "contract_no")),
-        Customer = DashIfBlankText(Text(item, "customer_name")),
+        ContractNo = DashIfBlankValue(Text(item, "contract_no")),
+        Customer = DashIfBlankValue(Text(item, "customer_name")),
         Amount = item.TryGetProperty("amount", out var amountElement) && amountElement.ValueKind == JsonValueKind.Number && amountElement.TryGetInt64(out var amount) ? amount.ToString("N0", CultureInfo.GetCultureInfo("en-US")) : "—",
         Term = item.TryGetProperty("term_months", out var termElement) && termElement.ValueKind == JsonValueKind.Number && termElement.TryGetInt32(out var term) ? $"{term} tháng" : "—",
         Documents = item.TryGetProperty("documents", out var documentElement) && documentElement.ValueKind == JsonValueKind.Number && documentElement.TryGetInt32(out var documents) ? documents.ToString() : "0",
@@ -171,7 +169,7 @@ public partial class MainWindow
     // ===== Điều hướng menu trái & màn Danh sách hồ sơ =====
     private static Brush FrozenBrush(byte r, byte g, byte b)
     {
-        var brush = new SolidColorBrush(WpfColor.FromRgb(r, g, b));
+        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
         brush.Freeze();
         return brush;
     }
@@ -233,11 +231,11 @@ public partial class MainWindow
         return new ContractListRow
         {
             LineId = Text(item, "line_id"),
-            ContractNo = DashIfBlankLabel(Text(item, "contract_no")),
-            Customer = DashIfBlankLabel(Text(item, "customer_name")),
+            ContractNo = DashIfBlankValue(Text(item, "contract_no")),
+            Customer = DashIfBlankValue(Text(item, "customer_name")),
             Amount = item.TryGetProperty("amount", out var amountElement) && amountElement.ValueKind == JsonValueKind.Number && amountElement.TryGetInt64(out var amount) ? amount.ToString("N0", CultureInfo.GetCultureInfo("en-US")) : "—",
             Term = item.TryGetProperty("term_months", out var termElement) && termElement.ValueKind == JsonValueKind.Number && termElement.TryGetInt32(out var term) ? $"{term} tháng" : "—",
-            DeviceSerial = DashIfBlankLabel(Text(item, "device_serial")),
+            DeviceSerial = DashIfBlankValue(Text(item, "device_serial")),
             DeviceModel = Text(item, "device_model"),
             HasDevice = item.TryGetProperty("has_device", out var hasDevice) && hasDevice.ValueKind == JsonValueKind.True,
             Documents = item.TryGetProperty("documents", out var documentElement) && documentElement.ValueKind == JsonValueKind.Number && documentElement.TryGetInt32(out var documents) ? documents.ToString() : "0",

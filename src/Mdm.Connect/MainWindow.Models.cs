@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -123,14 +121,7 @@ public partial class MainWindow : Window
 
     internal static bool IsTrueProperty(JsonElement node, string key) => node.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.True;
     internal static string? GetStringProperty(JsonElement node, string key) => node.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-    internal static string DashIfBlankText(string value) => value.Length > 0 ? value : "—";
-    internal static string DashIfBlankLabel(string value) => value.Length > 0 ? value : "—";
     internal static string DashIfBlankValue(string value) => value.Length > 0 ? value : "—";
-    private static bool ArchiveHasEntry(string name, ref ArchiveState b) => b.archive.Entries.Any(x => x.FullName.Replace('\\', '/').Equals(name, StringComparison.OrdinalIgnoreCase));
-    private static string GetStringPropertyOrFallback(string key, [Optional, DefaultParameterValue("—")] string fallback, ref JsonDataState b) => b.data.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString())
-        ? value.GetString()! : fallback;
-    private static bool IsTrueFlag(string key, ref JsonDataState b) => b.data.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.True;
-    private static string? GetRootString(string key, ref JsonRootState b) => b.root.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     private sealed class CodeEntry
     {
         public string Name { get; set; } = "";

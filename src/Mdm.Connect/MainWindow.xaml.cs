@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -16,9 +15,6 @@ public partial class MainWindow : Window
     private enum ConnectPage { Home, Progress }
     private enum ConnectOperation { None, Enroll }
     private enum AdeMark { Todo, Active, Done, Failed }
-    private struct ArchiveState { public ZipArchive archive; }
-    private struct JsonDataState { public JsonElement data; }
-    private struct JsonRootState { public JsonElement root; }
 
     private const int LogCharacterLimit = 200_000;
     private static readonly string SettingsFile = Path.Combine(
