@@ -15,34 +15,34 @@ public static class AppDialog
     /// </summary>
     public static MessageBoxResult Show(string message)
     {
-        return ShowCore(null, message, "Belvevio Connect", System.Windows.MessageBoxButton.OK, MessageBoxImage.Information);
+        return ShowCore(null, message, "Belvevio Connect", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     public static MessageBoxResult Show(string message, string title)
     {
-        return ShowCore(null, message, title, System.Windows.MessageBoxButton.OK, MessageBoxImage.Information);
+        return ShowCore(null, message, title, MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
-    public static MessageBoxResult Show(System.Windows.Window? owner, string message, string title)
+    public static MessageBoxResult Show(Window? owner, string message, string title)
     {
-        return ShowCore(owner, message, title, System.Windows.MessageBoxButton.OK, MessageBoxImage.Information);
+        return ShowCore(owner, message, title, MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
-    public static MessageBoxResult Show(string message, string title, System.Windows.MessageBoxButton button, MessageBoxImage image)
+    public static MessageBoxResult Show(string message, string title, MessageBoxButton button, MessageBoxImage image)
     {
         return ShowCore(null, message, title, button, image);
     }
 
-    public static MessageBoxResult Show(System.Windows.Window owner, string message, string title, System.Windows.MessageBoxButton button, MessageBoxImage image)
+    public static MessageBoxResult Show(Window owner, string message, string title, MessageBoxButton button, MessageBoxImage image)
     {
         return ShowCore(owner, message, title, button, image);
     }
 
-    private static MessageBoxResult ShowCore(System.Windows.Window? owner, string message, string title, System.Windows.MessageBoxButton button, MessageBoxImage image)
+    private static MessageBoxResult ShowCore(Window? owner, string message, string title, MessageBoxButton button, MessageBoxImage image)
     {
         owner ??= DefaultOwner();
 
-        var dialog = new System.Windows.Window
+        var dialog = new Window
         {
             Title = title,
             Owner = owner,
@@ -51,15 +51,15 @@ public static class AppDialog
             Width = 480,
             WindowStyle = WindowStyle.None,
             AllowsTransparency = true,
-            Background = System.Windows.Media.Brushes.Transparent,
+            Background = Brushes.Transparent,
             ShowInTaskbar = false,
             ResizeMode = ResizeMode.NoResize,
         };
         var accent = image switch
         {
-            MessageBoxImage.Error => System.Windows.Media.Color.FromRgb(188, 38, 54),
-            MessageBoxImage.Warning => System.Windows.Media.Color.FromRgb(214, 149, 25),
-            _ => System.Windows.Media.Color.FromRgb(23, 71, 255),
+            MessageBoxImage.Error => Color.FromRgb(188, 38, 54),
+            MessageBoxImage.Warning => Color.FromRgb(214, 149, 25),
+            _ => Color.FromRgb(23, 71, 255),
         };
 
         var titleText = new TextBlock
@@ -67,14 +67,14 @@ public static class AppDialog
             Text = title,
             FontSize = 17,
             FontWeight = FontWeights.SemiBold,
-            Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(23, 25, 29)),
+            Foreground = new SolidColorBrush(Color.FromRgb(23, 25, 29)),
             TextWrapping = TextWrapping.Wrap,
         };
         var bodyText = new TextBlock
         {
             Text = message,
             FontSize = 13,
-            Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(61, 70, 85)),
+            Foreground = new SolidColorBrush(Color.FromRgb(61, 70, 85)),
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 12, 0, 0),
             MaxHeight = 420,
@@ -89,12 +89,12 @@ public static class AppDialog
         };
         var buttons = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 22, 0, 0),
         };
-        var result = button == System.Windows.MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
-        if (button == System.Windows.MessageBoxButton.YesNo)
+        var result = button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
+        if (button == MessageBoxButton.YesNo)
         {
             var no = CreateButton("Không", false, accent);
             no.Click += (_, _) => { result = MessageBoxResult.No; dialog.Close(); };
@@ -117,7 +117,7 @@ public static class AppDialog
         layout.Children.Add(buttons);
         var surface = new Border
         {
-            Background = System.Windows.Media.Brushes.White,
+            Background = Brushes.White,
             CornerRadius = new CornerRadius(14),
             Padding = new Thickness(26, 22, 26, 20),
             Effect = new DropShadowEffect
@@ -125,7 +125,7 @@ public static class AppDialog
                 BlurRadius = 30,
                 ShadowDepth = 4,
                 Opacity = 0.22,
-                Color = System.Windows.Media.Colors.Black,
+                Color = Colors.Black,
             },
             Child = layout,
         };
@@ -141,9 +141,9 @@ public static class AppDialog
 
         dialog.KeyDown += (_, args) =>
         {
-            if (args.Key == System.Windows.Input.Key.Escape)
+            if (args.Key == Key.Escape)
             {
-                result = button == System.Windows.MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
+                result = button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
                 dialog.Close();
             }
         };
@@ -151,12 +151,12 @@ public static class AppDialog
         return result;
     }
 
-    private static System.Windows.Window? DefaultOwner()
+    private static Window? DefaultOwner()
     {
-        var app = System.Windows.Application.Current;
+        var app = Application.Current;
         if (app is null) return null;
 
-        var candidates = app.Windows.OfType<System.Windows.Window>()
+        var candidates = app.Windows.OfType<Window>()
             .Where(w => w.IsVisible && w.IsLoaded)
             .ToList();
 
@@ -169,21 +169,21 @@ public static class AppDialog
         return candidates.LastOrDefault();
     }
 
-    private static System.Windows.Controls.Button CreateButton(string text, bool primary, System.Windows.Media.Color accent)
+    private static Button CreateButton(string text, bool primary, Color accent)
     {
-        var style = System.Windows.Application.Current?.TryFindResource(primary ? "PrimaryButton" : "LinkButton") as System.Windows.Style;
-        var button = new System.Windows.Controls.Button
+        var style = Application.Current?.TryFindResource(primary ? "PrimaryButton" : "LinkButton") as Style;
+        var button = new Button
         {
             Content = text,
             MinWidth = primary ? 112 : 90,
             Height = 38,
             Style = style,
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
         };
         if (primary)
         {
             button.Background = new SolidColorBrush(accent);
-            button.Foreground = System.Windows.Media.Brushes.White;
+            button.Foreground = Brushes.White;
             button.BorderThickness = new Thickness(0);
         }
         return button;

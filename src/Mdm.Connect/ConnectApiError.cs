@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 
@@ -7,7 +8,7 @@ internal sealed class ConnectApiException : HttpRequestException
 {
     internal string Code { get; }
 
-    internal ConnectApiException(string code, string message, System.Net.HttpStatusCode? statusCode)
+    internal ConnectApiException(string code, string message, HttpStatusCode? statusCode)
         : base(message, null, statusCode) => Code = code;
 }
 
@@ -25,7 +26,7 @@ internal static class ConnectApiResponse
         {
             // A non-JSON 404 comes from an older backend that lacks this
             // endpoint: tell the admin the server has no such capability.
-            if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+            if (response.StatusCode == HttpStatusCode.NotFound)
             {
                 throw new ConnectApiException("",
                     $"Máy chủ {response.RequestMessage?.RequestUri?.Host} chưa có chức năng này (bản backend cũ hơn Connect). Cập nhật backend hoặc dùng mã Connect của belvevio.vn.",

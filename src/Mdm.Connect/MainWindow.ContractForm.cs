@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -41,7 +42,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // ---------- Gán thiết bị vào khoản (CB-2 / CB-3) ----------
+    // ---------- Gán thiết bị vào khoản ----------
     private void FormDeviceSearch_TextChanged(object sender, TextChangedEventArgs e)
     {
         FormDeviceSearchPlaceholder.Visibility = FormDeviceSearchBox.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -113,7 +114,7 @@ public partial class MainWindow : Window
         ClearFormDeviceState();
     }
 
-    // ---------- Chọn khách hàng (CB-3) ----------
+    // ---------- Chọn khách hàng ----------
     private void FormCustomerSearch_TextChanged(object sender, TextChangedEventArgs e)
     {
         FormCustomerSearchPlaceholder.Visibility = FormCustomerSearchBox.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -190,8 +191,8 @@ public partial class MainWindow : Window
 
     private static string FormatRegistered(string iso)
     {
-        if (!DateTimeOffset.TryParse(iso, System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed))
+        if (!DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture,
+            DateTimeStyles.AssumeUniversal, out var parsed))
         {
             return "";
         }
@@ -255,7 +256,7 @@ public partial class MainWindow : Window
         CreateCustomerError.Visibility = Visibility.Collapsed;
         FormCustomerResults.Visibility = Visibility.Collapsed;
         CreateCustomerOverlay.Visibility = Visibility.Visible;
-        (CustNameBox.Text.Length == 0 ? (Control)CustNameBox : CustPhoneBox).Focus();
+        (CustNameBox.Text.Length == 0 ? CustNameBox : CustPhoneBox).Focus();
     }
 
     private void CloseCreateCustomer_Click(object sender, RoutedEventArgs e)
@@ -326,7 +327,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // ---------- Xem trước lịch thanh toán (CB-7) ----------
+    // ---------- Xem trước lịch thanh toán ----------
     private void SchedulePreview_Click(object sender, RoutedEventArgs e)
     {
         var installmentTotal = DigitsToLong(FormAmountBox.Text);
@@ -335,7 +336,7 @@ public partial class MainWindow : Window
             term = 1;
         }
         var day = (FormPaymentDay.SelectedItem as FilterOption)?.Value ?? "";
-        var vn = System.Globalization.CultureInfo.GetCultureInfo("vi-VN");
+        var vn = CultureInfo.GetCultureInfo("vi-VN");
         var start = DateTime.Today;
         var rows = new List<ScheduleRow>();
         for (var i = 1; i <= term; i++)
@@ -532,7 +533,7 @@ public partial class MainWindow : Window
         RenderDevicePager();
     }
 
-    private static Brush Frozen(System.Windows.Media.Color color)
+    private static Brush Frozen(Color color)
     {
         var brush = new SolidColorBrush(color);
         brush.Freeze();

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
             staging = Path.Combine(UpdateStateDirectory, $"staging-{updateVersion}-{Guid.NewGuid():N}");
             Directory.CreateDirectory(staging);
             var zip = Path.Combine(staging, "package.zip");
-            using var request = new HttpRequestMessage(System.Net.Http.HttpMethod.Get, url);
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.TryAddWithoutValidation("Cache-Control", "no-cache, no-store");
             using (var resp = await _updateHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
             {
@@ -112,11 +112,11 @@ public partial class MainWindow : Window
         }
         try
         {
-            using var check = await HttpClientJsonExtensions.PostAsJsonAsync(_http, _settings.Server.TrimEnd('/') + "/api/v1/dock/device-check",
+            using var check = await _http.PostAsJsonAsync(_settings.Server.TrimEnd('/') + "/api/v1/dock/device-check",
                 new { code = _settings.Code, serial });
             var data = await ReadApiDataAsync(check);
-            if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("exists", out var ex)
-                && ex.ValueKind == JsonValueKind.True) return true;
+            if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("exists", out var exists)
+                && exists.ValueKind == JsonValueKind.True) return true;
             // Expired (purged) serial: offer to re-request instead of just saying no.
             if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("expired", out var expired)
                 && expired.ValueKind == JsonValueKind.True)
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
 
     private async Task<bool> SendDeviceRequestAsync(string serial)
     {
-        using var req = await HttpClientJsonExtensions.PostAsJsonAsync(_http, _settings.Server.TrimEnd('/') + "/api/v1/dock/device-request", new { code = _settings.Code, serial, name = DeviceSubText.Text, device = DeviceText.Text, model = ModelText.Text, ios = IosText.Text });
+        using var req = await _http.PostAsJsonAsync(_settings.Server.TrimEnd('/') + "/api/v1/dock/device-request", new { code = _settings.Code, serial, name = DeviceSubText.Text, device = DeviceText.Text, model = ModelText.Text, ios = IosText.Text });
         var data = await ReadApiDataAsync(req);
         return data.ValueKind == JsonValueKind.Object && data.TryGetProperty("exists", out var exists) && exists.ValueKind == JsonValueKind.True;
     }
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         _statusLoading = true;
         try
         {
-            using var response = await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(_http,
+            using var response = await _http.PostAsJsonAsync(
                 _settings.Server.TrimEnd('/') + "/api/v1/dock/device-status",
                 new { code, serial });
             var data = await ReadApiDataAsync(response);
