@@ -254,11 +254,8 @@ public partial class MainWindow : Window
         {
             var sessionDir = Path.Combine(OutputBox.Text.Trim(), udid);
             Directory.CreateDirectory(sessionDir); var path = Path.Combine(sessionDir, "screen.png");
-            var psi = BuildPsi(new[] { "--capture-screen", path, "--udid", udid });
-            using var process = Process.Start(psi);
-            if (process is null) return;
-            await Task.WhenAll(process.StandardOutput.ReadToEndAsync(), process.StandardError.ReadToEndAsync(), process.WaitForExitAsync());
-            DeviceArtworkView.ScreenImagePath = process.ExitCode == 0 && File.Exists(path) ? path : "";
+            var (code, _, _) = await RunCaptureAsync(new[] { "--capture-screen", path, "--udid", udid });
+            DeviceArtworkView.ScreenImagePath = code == 0 && File.Exists(path) ? path : "";
             DeviceArtworkView.InvalidateVisual();
         }
         catch { /* Keep generic artwork when capture fails. */ }
