@@ -77,7 +77,6 @@ public static class AppDialog
             Foreground = new SolidColorBrush(Color.FromRgb(61, 70, 85)),
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 12, 0, 0),
-            MaxHeight = 420,
         };
         // Scroll instead of growing: a server/message can be several lines
         // long and must never be clipped.
@@ -93,8 +92,16 @@ public static class AppDialog
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 22, 0, 0),
         };
-        var result = button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
-        if (button == MessageBoxButton.YesNo)
+        var cancelable = button is MessageBoxButton.OKCancel or MessageBoxButton.YesNoCancel;
+        var result = cancelable ? MessageBoxResult.Cancel : button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
+        if (cancelable)
+        {
+            var cancel = CreateButton("Huỷ", false, accent);
+            cancel.Margin = new Thickness(0, 0, 10, 0);
+            cancel.Click += (_, _) => { result = MessageBoxResult.Cancel; dialog.Close(); };
+            buttons.Children.Add(cancel);
+        }
+        if (button is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel)
         {
             var no = CreateButton("Không", false, accent);
             no.Click += (_, _) => { result = MessageBoxResult.No; dialog.Close(); };
@@ -106,7 +113,7 @@ public static class AppDialog
         }
         else
         {
-            var ok = CreateButton("Đóng", true, accent);
+            var ok = CreateButton(cancelable ? "Đồng ý" : "Đóng", true, accent);
             ok.Click += (_, _) => { result = MessageBoxResult.OK; dialog.Close(); };
             buttons.Children.Add(ok);
         }
@@ -143,7 +150,7 @@ public static class AppDialog
         {
             if (args.Key == Key.Escape)
             {
-                result = button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
+                result = cancelable ? MessageBoxResult.Cancel : button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
                 dialog.Close();
             }
         };

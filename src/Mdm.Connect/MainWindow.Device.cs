@@ -287,7 +287,7 @@ public partial class MainWindow : Window
             if (process.ExitCode != 0)
             {
                 DeviceText.Text = "Không đọc được thiết bị";
-                DeviceSubText.Text = (stderr + stdout).Trim().Split('\n').LastOrDefault() ?? "Kiểm tra cáp/Trust.";
+                DeviceSubText.Text = (stderr + stdout).Trim().Split('\n').LastOrDefault(l => !string.IsNullOrWhiteSpace(l)) ?? "Kiểm tra cáp/Trust.";
                 ModelText.Text = IosText.Text = SerialText.Text = ImeiText.Text = "—";
                 _deviceUdid = ""; ConnectionText.Text = "Chưa kết nối"; SupervisionText.Text = "—";
                 ResetDeviceStatus(); StatusText.Text = "Chưa kết nối thiết bị";
