@@ -93,7 +93,8 @@ public static class AppDialog
             Margin = new Thickness(0, 22, 0, 0),
         };
         var cancelable = button is MessageBoxButton.OKCancel or MessageBoxButton.YesNoCancel;
-        var result = cancelable ? MessageBoxResult.Cancel : button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
+        var dismissed = cancelable ? MessageBoxResult.Cancel : button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
+        var result = dismissed;
         if (cancelable)
         {
             var cancel = CreateButton("Huỷ", false, accent);
@@ -150,7 +151,7 @@ public static class AppDialog
         {
             if (args.Key == Key.Escape)
             {
-                result = cancelable ? MessageBoxResult.Cancel : button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
+                result = dismissed;
                 dialog.Close();
             }
         };
